@@ -1,0 +1,7 @@
+// Stands in for the hired-NPC mod's component that marks a hired NPC.
+namespace ValheimNpc
+{
+    public class VikingNpc : UnityEngine.MonoBehaviour
+    {
+    }
+}
