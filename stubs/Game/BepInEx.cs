@@ -82,14 +82,19 @@ namespace BepInEx.Configuration
         // else writes the entry with its description and default into the file.
         public ConfigEntry<bool> Bind(string section, string key, bool defaultValue, string description)
         {
-            if (_entries.TryGetValue(section + "." + key, out var bound)) return bound;
+            var id = section + "." + key;
+            if (_entries.TryGetValue(id, out var bound)) return bound;
+            var entry = _entries[id] = new ConfigEntry<bool>(defaultValue);
             var lines = File.Exists(_path) ? new List<string>(File.ReadAllLines(_path)) : new List<string>();
             var start = lines.FindIndex(l => l.Trim() == "[" + section + "]");
-            var end = start < 0 ? -1 : lines.FindIndex(start + 1, l => l.TrimStart().StartsWith("["));
+            if (start < 0)
+            {
+                lines.Add("[" + section + "]");
+                start = lines.Count - 1;
+            }
+            var end = lines.FindIndex(start + 1, l => l.TrimStart().StartsWith("["));
             if (end < 0) end = lines.Count;
-            var entry = new ConfigEntry<bool>(defaultValue);
-            _entries[section + "." + key] = entry;
-            for (var i = start + 1; start >= 0 && i < end; i++)
+            for (var i = start + 1; i < end; i++)
             {
                 var parts = lines[i].Split(new[] { '=' }, 2);
                 if (parts.Length == 2 && parts[0].Trim() == key)
@@ -98,10 +103,8 @@ namespace BepInEx.Configuration
                     return entry;
                 }
             }
-            if (start < 0) lines.Add("[" + section + "]");
             var value = defaultValue ? "true" : "false";
-            lines.InsertRange(start < 0 ? lines.Count : end,
-                new[] { "## " + description, "# Default value: " + value, key + " = " + value, "" });
+            lines.InsertRange(end, new[] { "## " + description, "# Default value: " + value, key + " = " + value, "" });
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             File.WriteAllLines(_path, lines);
             return entry;
