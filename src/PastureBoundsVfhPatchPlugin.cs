@@ -98,7 +98,12 @@ namespace PastureBoundsVfhPatch
 
             _enabled = _enabledEntry.Value;
             _debug = _debugEntry.Value;
-            _enabledEntry.SettingChanged += (s, e) => _enabled = _enabledEntry.Value;
+            _enabledEntry.SettingChanged += (s, e) =>
+            {
+                _enabled = _enabledEntry.Value;
+                // A start with Enabled off attached nothing, so switching it on attaches now.
+                if (_enabled && _harmony == null) Attach();
+            };
             _debugEntry.SettingChanged += (s, e) => _debug = _debugEntry.Value;
 
             if (!_enabled)

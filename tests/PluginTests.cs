@@ -92,8 +92,12 @@ public class PluginTests : IDisposable
     [Fact]
     public void LiveSwitchesActAtOnce()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+        File.WriteAllText(ConfigPath, "[General]\nEnabled = false\n");
         var config = Load().Config;
         var npc = Npc();
+        config.Bind("General", "Enabled", true, "").Value = true;
+        Assert.False(Blocked(npc));
         config.Bind("General", "DebugLogging", false, "").Value = true;
         Assert.False(Blocked(npc));
         Assert.False(Blocked(npc));
